@@ -31,6 +31,25 @@ partial class Module1
     [DllImport("advapi32.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true), MethodImpl(MethodImplOptions.Unmanaged), SuppressUnmanagedCodeSecurity]
     public unsafe extern static uint TraceMessage(ulong p0, uint p1, _GUID* p2, ushort p3, int p4);
 
+    /// <summary>
+    /// Runs when the assembly is loaded. The cell holds the message of the stage being run while
+    /// InitializeNativeModule works.
+    /// </summary>
+    [ModuleInitializer]
+    internal unsafe static void InitializeModule()
+    {
+        LanguageSupport t;
+        CreateHandleSlot(&t);
+        try
+        {
+            InitializeNativeModule(&t);
+        }
+        finally
+        {
+            FreeHandleSlot(&t);
+        }
+    }
+
     internal unsafe static void InitializeModuleCore(LanguageSupport* t)
     {
         ModuleProgress = Progress.State.Started;
@@ -206,5 +225,14 @@ partial class Module1
     internal static uint GetFlag(uint flag)
     {
         return 1U << (int)(flag - 1);
+    }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>net48 lacks this attribute; the compiler only needs it to exist.</summary>
+    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
+    internal sealed class ModuleInitializerAttribute : Attribute
+    {
     }
 }
