@@ -7,36 +7,24 @@ class Program
     static void Main()
     {
         var state = new MceCmdState();
-        Print(state);
-        state.ReleaseState();
-
+        Show(state, state.ReleaseState);
         var eula = new MceCmdEULA();
-        Print(eula);
-        eula.ReleaseEula();
-
+        Show(eula, eula.ReleaseEula);
         var alert = new MceCmdAlert();
-        Print(alert);
-        alert.ReleaseAlert();
-
+        Show(alert, alert.ReleaseAlert);
         var html = new MceCmdHTML();
-        Print(html);
-        html.ReleaseHtml();
-
+        Show(html, html.ReleaseHtml);
         var alertExtenders = new MceCmdAlertExtenders();
-        Print(alertExtenders);
-        alertExtenders.ReleaseAlertExtenders();
-
+        Show(alertExtenders, alertExtenders.ReleaseAlertExtenders);
         var extenders = new MceCmdExtenders();
-        Print(extenders);
-        extenders.ReleaseExtenders();
-
+        Show(extenders, extenders.ReleaseExtenders);
         var alertToDesktop = new MceCmdAlertToDesktop();
-        Print(alertToDesktop);
-        alertToDesktop.ReleaseAlertToDesktop();
+        Show(alertToDesktop, alertToDesktop.ReleaseAlertToDesktop);
     }
 
-    static void Print(MceCmd message)
+    static void Show(MceCmd message, Action release)
     {
         Console.WriteLine(message.GetType().Name + " " + message.Cmd);
+        release();
     }
 }
