@@ -361,8 +361,7 @@ partial class Module1
         {
             // Exchange lets only the first unload event for this domain run the exit work, even if
             // several events fire or run at the same time.
-            bool on = Interlocked.Exchange(ref ExitInProgress, 1) == 0;
-            if (on)
+            if (Interlocked.Exchange(ref ExitInProgress, 1) == 0)
             {
                 // Decrement before the domain callback so that only the last domain out runs the
                 // process-wide cleanup. That cleanup runs after this domain's callbacks.
@@ -576,9 +575,8 @@ partial class Module1
     [DebuggerStepThrough]
     internal unsafe static int _initatexit_m()
     {
-        bool on = true;
         int result = 0;
-        if (EnsureAndCheckHandle() == on)
+        if (EnsureAndCheckHandle())
         {
             void* hGlobal = Marshal.AllocHGlobal(128).ToPointer();
             ExitListBegin = (delegate*<void>*)_encode_pointer(hGlobal);
@@ -596,8 +594,7 @@ partial class Module1
     [DebuggerStepThrough]
     internal unsafe static int _initatexit_app_domain()
     {
-        bool on = true;
-        if (EnsureAndCheckHandle() == on)
+        if (EnsureAndCheckHandle())
         {
             void* hGlobal = Marshal.AllocHGlobal(128).ToPointer();
             __onexitbegin_app_domain = (delegate*<void>*)_encode_pointer(hGlobal);
