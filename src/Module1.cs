@@ -365,9 +365,9 @@ partial class Module1
             {
                 // Decrement before the domain callback so that only the last domain out runs the
                 // process-wide cleanup. That cleanup runs after this domain's callbacks.
-                bool flag = Interlocked.Decrement(ref DomainCount) == 0;
+                bool lastDomain = Interlocked.Decrement(ref DomainCount) == 0;
                 _app_exit_callback();
-                if (flag)
+                if (lastDomain)
                     RunProcessCleanup();
             }
         }
@@ -382,9 +382,9 @@ partial class Module1
     {
         try
         {
-            bool flag = Interlocked.Decrement(ref DomainCount) == 0;
+            bool lastDomain = Interlocked.Decrement(ref DomainCount) == 0;
             RunAppExitCallback();
-            if (flag)
+            if (lastDomain)
                 RunProcessCleanup();
         }
         catch (Exception ex)
