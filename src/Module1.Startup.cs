@@ -54,10 +54,10 @@ partial class Module1
     {
         ModuleProgress = Progress.State.Started;
         ManagedInitPending = true;
-        FailDefaultAppDomainInit(t);
+        RunDefaultDomainStage(t);
         _initatexit_app_domain();
         AppDomainProgress = Progress.State.Completed;
-        FailUnloadRegistration(t);
+        RunUnloadRegistrationStage(t);
         UnloadProgress = Progress.State.Completed;
         ModuleProgress = Progress.State.Completed;
         ManagedInitPending = false;

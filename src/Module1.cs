@@ -317,14 +317,14 @@ partial class Module1
         AppDomainProgress = Progress.State.Uninitialized;
     }
 
-    internal unsafe static void FailDefaultAppDomainInit(LanguageSupport* t)
+    internal unsafe static void RunDefaultDomainStage(LanguageSupport* t)
     {
         SetHandleTarget((HandleCell*)t, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         InitializeDefaultDomain();
     }
 
     [DebuggerStepThrough]
-    internal unsafe static void FailUnloadRegistration(LanguageSupport* t)
+    internal unsafe static void RunUnloadRegistrationStage(LanguageSupport* t)
     {
         SetHandleTarget((HandleCell*)t, "The C++ module failed to load during registration for the unload events.\n");
         RegisterUnloadHandler(OnAppDomainUnload);
